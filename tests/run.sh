@@ -15,26 +15,25 @@ PASSED=0; FAILED=0
 check() { # name, condition
     if eval "$2"; then echo "ok   $1"; PASSED=$((PASSED+1)); else echo "FAIL $1"; FAILED=$((FAILED+1)); fi
 }
-run() { # url, args...
-    local url=$1; shift
-    OUT=$(DNS_AGENT_API_URL=$url PROGRAMDATA=$TMP/data dotnet src/bin/Debug/net10.0/TokenValidator.dll "$@" 2>&1); CODE=$?
+run() { # program arguments
+    OUT=$(DNS_AGENT_API_URL=$API PROGRAMDATA=$TMP/data dotnet src/bin/Debug/net10.0/TokenValidator.dll "$@" 2>&1); CODE=$?
 }
 API=http://127.0.0.1:$PORT/api
 SAVED=$TMP/data/ralderex-agent/token.tmp
 
-run "$API" bad-token "$TMP/refused.txt"
+run bad-token "$TMP/refused.txt"
 check "refused token: exit 1, output 0, no token saved" \
     '[ $CODE = 1 ] && [ "$(cat "$TMP/refused.txt")" = 0 ] && [ ! -e "$SAVED" ]'
 
-run "$API" good-token "$TMP/accepted.txt"
+run good-token "$TMP/accepted.txt"
 check "accepted token: exit 0, output 1, token saved" \
     '[ $CODE = 0 ] && [ "$(cat "$TMP/accepted.txt")" = 1 ] && [ "$(cat "$SAVED")" = good-token ]'
 
-run "$API" only-one-arg
+run only-one-arg
 check "fewer than two arguments: usage, exit 1" '[ $CODE = 1 ] && [[ $OUT == *"Usage: TokenValidator"* ]]'
 
 kill $STUB; wait $STUB 2>/dev/null
-run "$API" good-token "$TMP/unreachable.txt"
+run good-token "$TMP/unreachable.txt"
 check "API unreachable: Error:, exit 1, no output file" \
     '[ $CODE = 1 ] && [[ $OUT == *"Error:"* ]] && [ ! -e "$TMP/unreachable.txt" ]'
 
